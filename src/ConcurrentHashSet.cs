@@ -175,4 +175,12 @@ public class ConcurrentHashSet<T>(IEqualityComparer<T> comparer) : ISet<T>
             return _set.Add(item);
         }
     }
+
+    void ISet<T>.UnionWith(IEnumerable<T> other)
+    {
+        lock (_lock)
+        {
+            _set.UnionWith(other);
+        }
+    }
 }

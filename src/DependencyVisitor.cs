@@ -81,7 +81,9 @@ namespace ZalvaNia {
         }
 
         public override void VisitInvocationExpression(InvocationExpressionSyntax node) {
-            ISymbol? symbolInfo = _model.GetSymbolInfo(node.Expression)
+            // The invocation's own symbol, not its expression's: calling a delegate variable
+            // binds the name to the variable, but the invocation to the delegate's Invoke method.
+            ISymbol? symbolInfo = _model.GetSymbolInfo(node)
                                         .Symbol;
             if (symbolInfo is IMethodSymbol invocationTarget) {
                 // Calls to local functions are not recorded as dependencies, but their arguments
@@ -166,10 +168,14 @@ namespace ZalvaNia {
                 AddDependency(symbol, DependencyKind.New, GetLineNumber(node.NewKeyword));
             }
 
-            // Only the arguments are walked, not the type name or initializer, so the created type
-            // is not also recorded as a read or use.
+            // Only the arguments and the initializer are walked, not the type name, so the created
+            // type is not also recorded as a read or use.
             if (node.ArgumentList is not null) {
                 DefaultVisit(node.ArgumentList);
+            }
+
+            if (node.Initializer is not null) {
+                Visit(node.Initializer);
             }
         }
 

@@ -39,13 +39,18 @@ namespace ZalvaNia {
         }
 
         /// <summary>
-        /// Depth is raised only around the children of block-forming statements. A for loop inside
-        /// an if body yields a maximum depth of 2.
+        /// Depth is raised only around the children of block-forming statements, or around an if
+        /// or else branch, which is visited itself so that a branch without braces is counted. A for
+        /// loop inside an if body yields a maximum depth of 2.
         /// </summary>
-        void HandleIndentation(SyntaxNode node) {
+        void HandleIndentation(SyntaxNode node, bool visitNode = false) {
             _currentIndentationDepth++;
             _maxIndentationDepth = int.Max(_currentIndentationDepth, _maxIndentationDepth);
-            DefaultVisit(node);
+            if (visitNode) {
+                Visit(node);
+            } else {
+                DefaultVisit(node);
+            }
             _currentIndentationDepth--;
         }
 
@@ -163,14 +168,14 @@ namespace ZalvaNia {
 
             // The condition is walked at the current depth; only the branches add a level.
             Visit(node.Condition);
-            HandleIndentation(node.Statement);
+            HandleIndentation(node.Statement, true);
             if (node.Else is not null) {
                 // An else-if chain is visited as a sibling rather than nested, so three chained
                 // ifs give a depth of 1 and add 3 to both complexities.
                 if (node.Else.Statement is IfStatementSyntax) {
                     Visit(node.Else.Statement);
                 } else {
-                    HandleIndentation(node.Else.Statement);
+                    HandleIndentation(node.Else.Statement, true);
                 }
             }
         }

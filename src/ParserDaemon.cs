@@ -4,6 +4,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.MSBuild;
 using ZalvaNia.Persistence;
 using System.Diagnostics;
+using Task = System.Threading.Tasks.Task;
 
 namespace ZalvaNia;
 
@@ -103,7 +104,7 @@ public class ParserDaemon
     
     /// <summary>
     /// Returns null when nothing was started, which the caller treats as done; reopening the path
-    /// already loaded replies Started and Finished at once.
+    /// already loaded replies at once as a load does: Started, Finished and the project list.
     /// </summary>
     private Task OpenSolution(string fileName)
     {
@@ -116,6 +117,11 @@ public class ParserDaemon
         {
             Console.WriteLine(Started);
             Console.WriteLine(Finished);
+            foreach (var projectName in ListProjects())
+            {
+                Console.WriteLine(projectName);
+            }
+            Console.WriteLine();
             return null;
         }
 
@@ -171,7 +177,15 @@ public class ParserDaemon
         }
         catch (Exception e)
         {
-            ReportError(e);
+            // A load that is cancelled throws; like any other cancelled task it replies Cancelled.
+            if (_tokenSource.IsCancellationRequested)
+            {
+                Console.WriteLine(Cancelled);
+            }
+            else
+            {
+                ReportError(e);
+            }
             _solution = null;
             _currentSolutionPath = null;
         }

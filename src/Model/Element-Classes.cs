@@ -634,8 +634,9 @@ public abstract class ProgrammingElement : Element
 
     protected ProgrammingElement(ISymbol symbol, Element parent, string name, int lineNo) : base(parent)
     {
-        // A missing symbol is treated as public; Roslyn's ProtectedOrInternal and NotApplicable
-        // also fall through to public, and ProtectedAndInternal is mapped to ProtectedInternal.
+        // A missing symbol is treated as public, and so is Roslyn's NotApplicable. ProtectedOrInternal
+        // is C#'s `protected internal`; ProtectedAndInternal (`private protected`) has no value of its
+        // own and is mapped to Protected.
         Symbol = symbol;
         Name = name;
         LineNumber = lineNo;
@@ -650,9 +651,10 @@ public abstract class ProgrammingElement : Element
                     Access = AccessSpecifier.Internal;
                     break;
                 case Accessibility.Protected:
+                case Accessibility.ProtectedAndInternal:
                     Access = AccessSpecifier.Protected;
                     break;
-                case Accessibility.ProtectedAndInternal:
+                case Accessibility.ProtectedOrInternal:
                     Access = AccessSpecifier.ProtectedInternal;
                     break;
                 case Accessibility.Private:

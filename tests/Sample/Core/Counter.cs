@@ -1,0 +1,13 @@
+namespace Sample.Core;
+
+public partial class Counter
+{
+    public int Count;
+
+    partial void OnChanged();
+
+    public void Increment()
+    {
+        OnChanged();
+    }
+}

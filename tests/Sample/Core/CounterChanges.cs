@@ -1,0 +1,9 @@
+namespace Sample.Core;
+
+public partial class Counter
+{
+    partial void OnChanged()
+    {
+        Count++;
+    }
+}
