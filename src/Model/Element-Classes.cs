@@ -634,9 +634,9 @@ public abstract class ProgrammingElement : Element
 
     protected ProgrammingElement(ISymbol symbol, Element parent, string name, int lineNo) : base(parent)
     {
-        // A missing symbol is treated as public, and so is Roslyn's NotApplicable. ProtectedOrInternal
-        // is C#'s `protected internal`; ProtectedAndInternal (`private protected`) has no value of its
-        // own and is mapped to Protected.
+        // A missing symbol is treated as public, and so is Roslyn's NotApplicable.
+        // ProtectedOrInternal is C#'s `protected internal`; ProtectedAndInternal (`private
+        // protected`) has no value of its own and is mapped to Protected.
         Symbol = symbol;
         Name = name;
         LineNumber = lineNo;
