@@ -116,12 +116,7 @@ public class ParserDaemon
         if (fileName.Equals(_currentSolutionPath))
         {
             Console.WriteLine(Started);
-            Console.WriteLine(Finished);
-            foreach (var projectName in ListProjects())
-            {
-                Console.WriteLine(projectName);
-            }
-            Console.WriteLine();
+            ReplyOpened();
             return null;
         }
 
@@ -130,6 +125,20 @@ public class ParserDaemon
         CloseSolution();
         EnableCancellation();
         return Task.Factory.StartNew(() => OpenSolutionTask(fileName));
+    }
+
+    /// <summary>
+    /// The end of a successful open, whether loaded or already loaded: Finished, one line per C#
+    /// project, then an empty line.
+    /// </summary>
+    private void ReplyOpened()
+    {
+        Console.WriteLine(Finished);
+        foreach (var projectName in ListProjects())
+        {
+            Console.WriteLine(projectName);
+        }
+        Console.WriteLine();
     }
 
     private const string ExceptionReportHeader = "E:Exception report:";
@@ -165,12 +174,7 @@ public class ParserDaemon
             }
             else
             {
-                Console.WriteLine(Finished);
-                foreach (var projectName in ListProjects())
-                {
-                    Console.WriteLine(projectName);
-                }
-                Console.WriteLine();
+                ReplyOpened();
                 watch.Stop();
                 Console.Error.WriteLine($"Opened solution successfully: {_currentSolutionPath}. Took {watch.ElapsedMilliseconds} ms");
             }
