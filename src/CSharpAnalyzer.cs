@@ -180,7 +180,7 @@ public class CSharpAnalyzer : IDependencyEndpointResolver
                     var element = new ElementWithType(symbol, parent, symbol.Name, Line(property.Identifier), new AType(symbol.Type), ElementKind.Property);
                     Register(parent, symbol, element);
                     Walk(element, property.AttributeLists, property.Initializer);
-                    DeclareAccessors(element, property, symbol.GetMethod);
+                    DeclareAccessors(element, property, property.ExpressionBody, symbol.GetMethod);
                     break;
                 }
                 case IndexerDeclarationSyntax indexer:
@@ -189,7 +189,7 @@ public class CSharpAnalyzer : IDependencyEndpointResolver
                     var element = new Indexer(symbol, parent, symbol.MetadataName, Line(indexer.ThisKeyword), new FunctionType(symbol.Type, symbol.Parameters));
                     Register(parent, symbol, element);
                     Walk(element, indexer.AttributeLists);
-                    DeclareAccessors(element, indexer, symbol.GetMethod);
+                    DeclareAccessors(element, indexer, indexer.ExpressionBody, symbol.GetMethod);
                     break;
                 }
                 case EventDeclarationSyntax @event:
@@ -198,7 +198,7 @@ public class CSharpAnalyzer : IDependencyEndpointResolver
                     var element = new ElementWithType(symbol, parent, symbol.Name, Line(@event.Identifier), new AType(symbol.Type), ElementKind.Event);
                     Register(parent, symbol, element);
                     Walk(element, @event.AttributeLists);
-                    DeclareAccessors(element, @event, null);
+                    DeclareAccessors(element, @event, null, null);
                     break;
                 }
                 case BaseMethodDeclarationSyntax method:
@@ -274,9 +274,8 @@ public class CSharpAnalyzer : IDependencyEndpointResolver
     /// Only accessors with a body become methods; a property's or indexer's expression body is its
     /// getter.
     /// </summary>
-    private void DeclareAccessors(ProgrammingElement parent, BasePropertyDeclarationSyntax declaration, IMethodSymbol getter)
+    private void DeclareAccessors(ProgrammingElement parent, BasePropertyDeclarationSyntax declaration, ArrowExpressionClauseSyntax expressionBody, IMethodSymbol getter)
     {
-        var expressionBody = (declaration as PropertyDeclarationSyntax)?.ExpressionBody ?? (declaration as IndexerDeclarationSyntax)?.ExpressionBody;
         if (expressionBody != null)
         {
             DeclareMethod(parent, new Method(getter, parent, getter.MetadataName, Line(expressionBody.ArrowToken), Signature(getter), null), null, null, expressionBody);
