@@ -259,8 +259,8 @@ namespace ZalvaNia {
         public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node) {
             ISymbol? symbol = _model.GetSymbolInfo(node)
                                     .Symbol;
-            // When the member does not resolve, for example on an error or ambiguous binding,
-            // nothing below the access is walked.
+            // When the member does not resolve, for example on a dynamic receiver or an error
+            // binding, the whole access is walked, so the receiver's dependencies are kept.
             if (symbol is not null) {
                 // Only the left-hand expression is walked afterwards, so the member name is not
                 // recorded again by the identifier visit.
@@ -276,6 +276,9 @@ namespace ZalvaNia {
                     // CSharpSyntaxWalker visits child methods of the current syntax node
                     DefaultVisit(node);
                 }
+            } else {
+                // CSharpSyntaxWalker visits child methods of the current syntax node
+                DefaultVisit(node);
             }
         }
 

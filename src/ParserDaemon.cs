@@ -82,15 +82,19 @@ public class ParserDaemon
     /// </summary>
     private void EnableCancellation()
     {
-        while (_tokenSource != null)
+        while (true)
         {
+            // The check and the claim share the lock, so two tasks can't both claim a source, and
+            // it pairs with the one in the Cancel command, so Cancel sees the old source or the new.
+            lock (this)
+            {
+                if (_tokenSource == null)
+                {
+                    _tokenSource = new();
+                    return;
+                }
+            }
             Task.Delay(1).Wait();
-        }
-        // The lock pairs with the one in the Cancel command, so Cancel sees either the old source
-        // or the new one.
-        lock (this)
-        {
-            _tokenSource = new();
         }
     }
 
@@ -327,14 +331,23 @@ public class ParserDaemon
     /// <summary>
     /// Runs after every parse, so the next parse starts from a freshly loaded solution. It waits
     /// for the token source like any other task, and a Cancel during the reload cancels the reload.
+    /// A failed or cancelled reload keeps the solution parsed last, and is told on standard error
+    /// alone, as the parse has already replied.
     /// </summary>
     private void ReopenSolution()
     {
         EnableCancellation();
-        _workspace.CloseSolution();
-        var task = _workspace.OpenSolutionAsync(_currentSolutionPath, new MyLogger(), null, _tokenSource.Token);
-        task.Wait();
-        _solution = task.Result;
+        try
+        {
+            _workspace.CloseSolution();
+            var task = _workspace.OpenSolutionAsync(_currentSolutionPath, new MyLogger(), null, _tokenSource.Token);
+            task.Wait();
+            _solution = task.Result;
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine("E:Reloading the solution failed: " + e.GetBaseException().Message.ReplaceLineEndings(" "));
+        }
         DisableCancellation();
     }
 

@@ -50,6 +50,26 @@ public class DaemonTests
     }
 
     [Fact]
+    public void A_reload_that_fails_after_a_parse_leaves_the_next_parse_running()
+    {
+        // A solution file of the test's own, deleted once loaded, so each reload after a parse fails.
+        var solution = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Gone.slnx");
+        File.WriteAllText(solution, $"<Solution><Project Path=\"{Path.GetDirectoryName(Daemon.Sample)}/Core/Core.csproj\" /></Solution>");
+        using var daemon = new Daemon();
+        daemon.ReadUntil(line => line == "Started");
+        daemon.Send("OpenSolution", solution);
+        daemon.ReadUntil(line => line == "" || line.StartsWith("Error"));
+        Directory.Delete(Path.GetDirectoryName(solution), true);
+
+        daemon.Send("ParseProjects", "Core", "");
+        Assert.Equal("Finished", daemon.ReadUntil(line => line is "Finished" or "Cancelled" || line.StartsWith("Error"))[^1]);
+        daemon.Send("ParseProjects", "Core", "");
+        Assert.Equal("Finished", daemon.ReadUntil(line => line is "Finished" or "Cancelled" || line.StartsWith("Error"))[^1]);
+        daemon.Send("Quit");
+        Assert.Equal("OK", daemon.ReadLine());
+    }
+
+    [Fact]
     public void Cancel_makes_the_running_task_reply_Cancelled()
     {
         using var daemon = new Daemon();
