@@ -46,14 +46,14 @@ public class ModelWriter : ModelVisitor, Element.IVisitor, Root.IVisitor
             new MetaData(Assembly.MetaName, Assembly.GetFieldNames(new List<string>())),
             new MetaData(CSharpType.MetaName, CSharpType.GetFieldNames(new List<string>())),
             new MetaData(CSharpDelegate.MetaName, CSharpDelegate.GetFieldNames(new List<string>())),
-            new MetaData("TypedElement", ElementWithType.GetFieldNames(new List<string>())),
-            new MetaData("EnumMember", EnumMember.GetFieldNames(new List<string>())),
-            new MetaData("Indexer", Indexer.GetFieldNames(new List<string>())),
-            new MetaData("Method", Method.GetFieldNames(new List<string>())),
-            new MetaData("Module", Module.GetFieldNames(new List<string>())),
-            new MetaData("Root", Root.GetFieldNames(new List<string>())),
-            new MetaData("SourceFile", SourceFile.GetFieldNames(new List<string>())),
-            new MetaData("Dependency", Dependency.GetFieldNames(new List<string>()))
+            new MetaData(ElementWithType.MetaName, ElementWithType.GetFieldNames(new List<string>())),
+            new MetaData(EnumMember.MetaName, EnumMember.GetFieldNames(new List<string>())),
+            new MetaData(Indexer.MetaName, Indexer.GetFieldNames(new List<string>())),
+            new MetaData(Method.MetaName, Method.GetFieldNames(new List<string>())),
+            new MetaData(Module.MetaName, Module.GetFieldNames(new List<string>())),
+            new MetaData(Root.MetaName, Root.GetFieldNames(new List<string>())),
+            new MetaData(SourceFile.MetaName, SourceFile.GetFieldNames(new List<string>())),
+            new MetaData(Dependency.MetaName, Dependency.GetFieldNames(new List<string>()))
         ];
         var writer = new ModelWriter(modelRoot);
         modelRoot.Accept(writer);
