@@ -83,9 +83,9 @@ namespace ZalvaNia {
         public override void VisitInvocationExpression(InvocationExpressionSyntax node) {
             // The invocation's own symbol, not its expression's: calling a delegate variable
             // binds the name to the variable, but the invocation to the delegate's Invoke method.
-            ISymbol? symbolInfo = _model.GetSymbolInfo(node)
-                                        .Symbol;
-            if (symbolInfo is IMethodSymbol invocationTarget) {
+            ISymbol? symbol = _model.GetSymbolInfo(node)
+                                    .Symbol;
+            if (symbol is IMethodSymbol invocationTarget) {
                 // Calls to local functions are not recorded as dependencies, but their arguments
                 // are still walked.
                 if (invocationTarget.MethodKind is not MethodKind.LocalFunction) {
@@ -319,14 +319,14 @@ namespace ZalvaNia {
         }
 
         public override void VisitAttribute(AttributeSyntax node) {
-            ISymbol? symbolInfo = _model.GetSymbolInfo(node.Name)
-                                        .Symbol;
-            if (symbolInfo is not null) {
-                AddDependency(symbolInfo, DependencyKind.Attribute, GetStartLineNumber(node.Name));
+            ISymbol? symbol = _model.GetSymbolInfo(node.Name)
+                                    .Symbol;
+            if (symbol is not null) {
+                AddDependency(symbol, DependencyKind.Attribute, GetStartLineNumber(node.Name));
 
                 // Pushed so the attribute name resolving to its constructor is not recorded again
                 // below as a read.
-                _symbolStack.Push(symbolInfo);
+                _symbolStack.Push(symbol);
 
                 // CSharpSyntaxWalker visits child methods of the current syntax node
                 DefaultVisit(node);

@@ -18,7 +18,7 @@ public class ParserDaemon
     /// Forwards MSBuild errors and warnings to standard error while a solution loads, prefixed "E:"
     /// and "W:" so they can be told apart from replies on standard output.
     /// </summary>
-    class MyLogger: Logger
+    class StandardErrorLogger: Logger
     {
         public override void Initialize(Microsoft.Build.Framework.IEventSource eventSource)
         {
@@ -50,12 +50,12 @@ public class ParserDaemon
     /// Registering the MSBuild path has to happen before the workspace is created, because creating
     /// it loads MSBuild assemblies.
     /// </summary>
-    public ParserDaemon(string msBuildPath, bool check)
+    public ParserDaemon(string msBuildPath, bool checkForSystemRuntimeDependency)
     {
         MSBuildLocator.RegisterMSBuildPath(msBuildPath);
         // The flag is passed as the MSBuild property CheckForSystemRuntimeDependency, as "True" or
         // "False".
-        _workspace = MSBuildWorkspace.Create(new Dictionary<string, string>() { { "CheckForSystemRuntimeDependency",  check.ToString() } });
+        _workspace = MSBuildWorkspace.Create(new Dictionary<string, string>() { { "CheckForSystemRuntimeDependency",  checkForSystemRuntimeDependency.ToString() } });
         ReportWorkspaceFailures(_workspace);
     }
 
@@ -159,7 +159,7 @@ public class ParserDaemon
             watch.Start();
 
             Console.WriteLine(Started);
-            var task = _workspace.OpenSolutionAsync(fileName, new MyLogger(), null, _tokenSource.Token);
+            var task = _workspace.OpenSolutionAsync(fileName, new StandardErrorLogger(), null, _tokenSource.Token);
             task.Wait();
             _solution = task.Result;
             // The path is kept only when a solution came back, so a repeat OpenSolution with the
@@ -340,7 +340,7 @@ public class ParserDaemon
         try
         {
             _workspace.CloseSolution();
-            var task = _workspace.OpenSolutionAsync(_currentSolutionPath, new MyLogger(), null, _tokenSource.Token);
+            var task = _workspace.OpenSolutionAsync(_currentSolutionPath, new StandardErrorLogger(), null, _tokenSource.Token);
             task.Wait();
             _solution = task.Result;
         }
@@ -409,7 +409,7 @@ public class ParserDaemon
                     if (_solution != null)
                     {
                         task = ParseProjects(input);
-                        task = task?.ContinueWith((compileTask, _) =>
+                        task = task?.ContinueWith((parseTask, _) =>
                         {
                             ReopenSolution();
                         },null);

@@ -64,9 +64,9 @@ public class SymbolTable
         {
             if (symbol is IAssemblySymbol)
             {
-                if (_table.TryGetValue(symbol.Name, out var assemblySymbol))
+                if (_table.TryGetValue(symbol.Name, out var assembly))
                 {
-                    return assemblySymbol;
+                    return assembly;
                 }
             }
             else
