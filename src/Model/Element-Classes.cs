@@ -230,9 +230,8 @@ public class Indexer : ElementWithType
     {
         get
         {
-            String name = Name;
             String sig = string.Join(";", Signature.Parameters.Select(p => p.ToString()));
-            return name + '[' + sig + ']';
+            return Name + '[' + sig + ']';
         }
     }
 
