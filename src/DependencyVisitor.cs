@@ -259,23 +259,18 @@ namespace ZalvaNia {
         public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node) {
             ISymbol? symbol = _model.GetSymbolInfo(node)
                                     .Symbol;
-            // When the member does not resolve, for example on a dynamic receiver or an error
-            // binding, the whole access is walked, so the receiver's dependencies are kept.
-            if (symbol is not null) {
-                // Only the left-hand expression is walked afterwards, so the member name is not
-                // recorded again by the identifier visit.
-                if (!_symbolStack.Contains(symbol) && symbol.Kind is not SymbolKind.Namespace) {
-                    AddDependency(symbol, DependencyKind.Read, GetStartLineNumber(node.Name));
+            // A resolved member is recorded as a read, and only the left-hand expression is walked
+            // afterwards, so the member name is not recorded again by the identifier visit. In any
+            // other case, such as a dynamic receiver or an error binding, the whole access is
+            // walked, so the receiver's dependencies are kept.
+            if (symbol is not null && !_symbolStack.Contains(symbol) && symbol.Kind is not SymbolKind.Namespace) {
+                AddDependency(symbol, DependencyKind.Read, GetStartLineNumber(node.Name));
 
-                    _symbolStack.Push(symbol);
+                _symbolStack.Push(symbol);
 
-                    Visit(node.Expression);
+                Visit(node.Expression);
 
-                    _symbolStack.Pop();
-                } else {
-                    // CSharpSyntaxWalker visits child methods of the current syntax node
-                    DefaultVisit(node);
-                }
+                _symbolStack.Pop();
             } else {
                 // CSharpSyntaxWalker visits child methods of the current syntax node
                 DefaultVisit(node);
